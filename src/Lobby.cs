@@ -222,6 +222,7 @@ public class lobby : MonoBehaviour
         try
         {
             await LobbyService.Instance.RemovePlayerAsync(hostLobby.Id, AuthenticationService.Instance.PlayerId);
+            hostLobby = null;
         }
         catch (LobbyServiceException e)
         {

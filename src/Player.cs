@@ -99,6 +99,7 @@ public partial class Player : NetworkBehaviour
     }
     private void Activate(InputAction.CallbackContext obj)
     {
+        buzzedId.Value = 0;
         BuzzerClientRPC(true);
     }
     private void Deactivate(InputAction.CallbackContext obj)
@@ -144,6 +145,18 @@ public partial class Player : NetworkBehaviour
         RemoveAllClientRPC(itemData.pName);
         // Remove matches on both name and id through PlayerData.Equals.
         activePlayers.Remove(itemData);
+    }
+    [Rpc(SendTo.Everyone)]
+    private void RemoveAllClientRPC(FixedString32Bytes playerName)
+    {
+        for (int i = 0; i < tabParent.childCount; i++)
+        {
+            if (tabParent.GetChild(i).GetChild(0).GetComponent<TMP_Text>().text == playerName.ToString())
+            {
+                Destroy(tabParent.GetChild(i).gameObject);
+                return;
+            }
+        }
     }
     [Rpc(SendTo.Everyone)]
     private void UpdateAllNamesClientRPC(FixedString32Bytes playerName, FixedString32Bytes[] allNames, ulong id)
