@@ -138,6 +138,9 @@ public class JobTests
         Run(0.2f);
         Assert.True(Shown("Geschafft"));
         Assert.Equal(Closed, Buzzer());
+        Rpc("BuzzerClientRPC", true);
+        Rpc("BuzzerClientRPC", false);
+        Assert.False(Shown("Geschafft"));
 
         Open("name Bob", "join 1");
         Rpc("BuzzerClientRPC", true);
