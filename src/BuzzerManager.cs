@@ -26,7 +26,7 @@ public class BuzzerManager : MonoBehaviour
     [SerializeField]
     private float punishTime = 2;
     [SerializeField]
-    private bool activity = false;
+    private bool activity = true;
     private float upY;
     [SerializeField]
     private GameObject geschafft;

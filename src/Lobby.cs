@@ -219,6 +219,7 @@ public class lobby : MonoBehaviour
 
     public async void LeaveLobby()
     {
+        if (hostLobby == null) return;
         try
         {
             await LobbyService.Instance.RemovePlayerAsync(hostLobby.Id, AuthenticationService.Instance.PlayerId);

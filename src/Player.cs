@@ -6,6 +6,7 @@ using TMPro;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.InputSystem;
 public partial class Player : NetworkBehaviour
 {
@@ -18,6 +19,7 @@ public partial class Player : NetworkBehaviour
     private GameObject playerUI;
     private NetCodeUI netCodeUI;
     private Transform tabParent;
+    private UnityAction buzzListener;
 
     private NetworkList<PlayerData> activePlayers = new NetworkList<PlayerData>();
 
@@ -34,7 +36,7 @@ public partial class Player : NetworkBehaviour
         {
             netCodeUI = GameObject.FindGameObjectWithTag("Net").GetComponent<NetCodeUI>();
             buzzerManager = GameObject.FindGameObjectWithTag("Buzzer").GetComponent<BuzzerManager>();
-            buzzerManager.GetButton().onClick.AddListener(delegate
+            buzzerManager.GetButton().onClick.AddListener(buzzListener = delegate
             {
                 if (buzzerManager.Buzz())
                 {
@@ -73,13 +75,20 @@ public partial class Player : NetworkBehaviour
             deactivate.action.started += Deactivate;
 
             // The host removes a player's row and list entry when that client disconnects.
-            NetworkManager.Singleton.OnClientDisconnectCallback += delegate (ulong clientId)
-            {
-                OnDespawn(clientId);
-            };
+            NetworkManager.Singleton.OnClientDisconnectCallback += OnDespawn;
         }
 
         
+    }
+    public override void OnNetworkDespawn()
+    {
+        // Releases what OnNetworkSpawn registered, so a later session does not also run this
+        // despawned player's handlers.
+        if (buzzListener != null)
+            buzzerManager.GetButton().onClick.RemoveListener(buzzListener);
+        activate.action.started -= Activate;
+        deactivate.action.started -= Deactivate;
+        NetworkManager.Singleton.OnClientDisconnectCallback -= OnDespawn;
     }
     [Rpc(SendTo.Server)]
     private void AskBuzzerRPC(ulong id, RpcParams rpcParams = default)

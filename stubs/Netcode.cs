@@ -50,7 +50,10 @@ namespace Unity.Netcode
         public void Shutdown()
         {
             if (spawned != null)
+            {
+                spawned.GetComponent<NetworkBehaviour>().OnNetworkDespawn();
                 Destroy(spawned);
+            }
             spawned = null;
         }
 
@@ -68,6 +71,10 @@ namespace Unity.Netcode
         public bool IsHost { get; set; }
 
         public virtual void OnNetworkSpawn()
+        {
+        }
+
+        public virtual void OnNetworkDespawn()
         {
         }
     }

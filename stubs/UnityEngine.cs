@@ -233,13 +233,20 @@ namespace UnityEngine
 
 namespace UnityEngine.Events
 {
+    public delegate void UnityAction();
+
     public class UnityEvent
     {
-        private Action listeners;
+        private UnityAction listeners;
 
-        public void AddListener(Action call)
+        public void AddListener(UnityAction call)
         {
             listeners += call;
+        }
+
+        public void RemoveListener(UnityAction call)
+        {
+            listeners -= call;
         }
 
         public void Invoke()

@@ -74,6 +74,13 @@ public class JobTests
         Open("name Bob", "join 1");
         Assert.Equal(new[] { "Bob" }, Rows("Tab"));
         Assert.Equal(2, Lobbies().Single().GetProperty("Players").GetArrayLength());
+
+        Scene.Command("leave");
+        Run(0.5f);
+        Scene.Command("join 1");
+        Run(0.5f);
+        Scene.Command("buzz");
+        Assert.Single(output.ToString().Split('\n'), line => line.Contains("shakes"));
     }
 
     [Fact]
@@ -174,6 +181,17 @@ public class JobTests
         NetworkManager.Singleton.DisconnectClient(1, "left");
         Run(0.1f);
         Assert.Equal(new[] { "Ann" }, Rows("Tab"));
+
+        Rpc("LoginServerRPC", (FixedString32Bytes)"Bob", 1ul, From(1));
+        Scene.Command("leave");
+        Run(0.5f);
+        Scene.Command("host");
+        Run(0.5f);
+        Rpc("LoginServerRPC", (FixedString32Bytes)"Cid", 1ul, From(1));
+        Rpc("LoginServerRPC", (FixedString32Bytes)"Bob", 2ul, From(2));
+        NetworkManager.Singleton.DisconnectClient(1, "left");
+        Run(0.1f);
+        Assert.Equal(new[] { "Ann", "Bob" }, Rows("Tab"));
     }
 
     [Fact]
