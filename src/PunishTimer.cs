@@ -23,7 +23,7 @@ public class PunishTimer : MonoBehaviour
         currTime = time;
         foreach (GameObject item in addOns)
         {
-            item.gameObject.SetActive(true);
+            item.SetActive(true);
         }
         // Rounds to one decimal place for display, so 2.345 shows as 2.3.
         time = Mathf.Round(currTime * 10) / 10f;
@@ -47,7 +47,7 @@ public class PunishTimer : MonoBehaviour
             buzzerManager.PunishmentOver();
             foreach (GameObject item in addOns)
             {
-                item.gameObject.SetActive(false);
+                item.SetActive(false);
             }
         }
     }

@@ -132,8 +132,6 @@ namespace UnityEngine
             all.Add(this);
         }
 
-        public GameObject gameObject => this;
-
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
