@@ -57,11 +57,10 @@ public class BuzzerManager : MonoBehaviour
         // Captures the raised position; every later move is measured from it, so this must run
         // before Activate or Deactivate.
         upY = top.position.y;
-        VolumeProfile p = volume.profile;
         // Reuses an existing ColorAdjustments override or adds one, so saturation changes always
         // have a target.
         if (!volume.profile.TryGet<ColorAdjustments>(out colorAdjustments))
-            colorAdjustments = p.Add<ColorAdjustments>(true);
+            colorAdjustments = volume.profile.Add<ColorAdjustments>(true);
         Deactivate();
     }
 

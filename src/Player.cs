@@ -270,10 +270,9 @@ public partial class Player : NetworkBehaviour
 
         public override bool Equals(object obj)
         {
-            if (obj is PlayerData)
+            if (obj is PlayerData other)
             {
-                PlayerData temp = (PlayerData)obj;
-                return Equals(temp);
+                return Equals(other);
             }
             return false;
         }
