@@ -53,8 +53,8 @@ public partial class Player : NetworkBehaviour
                 }
             };
             tabParent = GameObject.FindGameObjectWithTag("Tab").transform;
-            GameObject x = Instantiate(playerUI, tabParent);
-            x.transform.GetChild(0).GetComponent<TMP_Text>().text = netCodeUI.playerName;
+            GameObject row = Instantiate(playerUI, tabParent);
+            row.transform.GetChild(0).GetComponent<TMP_Text>().text = netCodeUI.playerName;
             LoginServerRPC(netCodeUI.playerName, NetworkManager.Singleton.LocalClientId);
             
         }
@@ -62,8 +62,8 @@ public partial class Player : NetworkBehaviour
         {
             netCodeUI = GameObject.FindGameObjectWithTag("Net").GetComponent<NetCodeUI>();
             tabParent = GameObject.FindGameObjectWithTag("Tab").transform;
-            GameObject x = Instantiate(playerUI, tabParent);
-            x.transform.GetChild(0).GetComponent<TMP_Text>().text = netCodeUI.playerName;
+            GameObject row = Instantiate(playerUI, tabParent);
+            row.transform.GetChild(0).GetComponent<TMP_Text>().text = netCodeUI.playerName;
 
             activePlayers.Add(new PlayerData
             {
@@ -174,15 +174,15 @@ public partial class Player : NetworkBehaviour
         // from the full list it was sent.
         if (NetworkManager.Singleton.LocalClientId != id)
         {
-            GameObject x = Instantiate(playerUI, tabParent);
-            x.transform.GetChild(0).GetComponent<TMP_Text>().text = playerName.ToString();
+            GameObject row = Instantiate(playerUI, tabParent);
+            row.transform.GetChild(0).GetComponent<TMP_Text>().text = playerName.ToString();
             return;
         }
 
         for (int i = 0; i < allNames.Count(); i++)
         {
-            GameObject x = Instantiate(playerUI, tabParent);
-            x.transform.GetChild(0).GetComponent<TMP_Text>().text = allNames[i].ToString();
+            GameObject row = Instantiate(playerUI, tabParent);
+            row.transform.GetChild(0).GetComponent<TMP_Text>().text = allNames[i].ToString();
         }
     }
     [Rpc(SendTo.Server)]
@@ -194,7 +194,7 @@ public partial class Player : NetworkBehaviour
         // the list holds at least that entry.
         if (activePlayers.Count == 0)
         {
-            StartCoroutine(checkPlayerCountB(playerName, id));
+            StartCoroutine(checkPlayerCount(playerName, id));
             return;
         }
 
@@ -221,12 +221,12 @@ public partial class Player : NetworkBehaviour
     /// This re-checks once per frame and keeps restarting until the list is non-empty, then runs
     /// the same reply and add as LoginServerRPC.
     /// </summary>
-    private IEnumerator checkPlayerCountB(FixedString32Bytes playerName, ulong id)
+    private IEnumerator checkPlayerCount(FixedString32Bytes playerName, ulong id)
     {
         yield return new WaitForEndOfFrame();
         if (activePlayers.Count == 0)
         {
-            StartCoroutine(checkPlayerCountB(playerName, id));
+            StartCoroutine(checkPlayerCount(playerName, id));
         }
         else
         {
