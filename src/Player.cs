@@ -28,7 +28,7 @@ public partial class Player : NetworkBehaviour
     {
         // Only the host's player object (owner id 0) sets up the UI and listeners, and only once,
         // because later calls find netCodeUI already set.
-        if (OwnerClientId != 0 || netCodeUI != null)
+        if (OwnerClientId != NetworkManager.ServerClientId || netCodeUI != null)
         {
             return;
         }

@@ -13,6 +13,7 @@ namespace Unity.Netcode
     public class NetworkManager : Component
     {
         public static NetworkManager Singleton;
+        public const ulong ServerClientId = 0;
 
         public GameObject PlayerPrefab;
         public string DisconnectReason;
