@@ -8,7 +8,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
-public partial class Player : NetworkBehaviour
+public class Player : NetworkBehaviour
 {
     private BuzzerManager buzzerManager;
     [SerializeField]
